@@ -157,7 +157,7 @@ public sealed class ExFatVolume : ClusterVolume
             // FAT zinciri yok; bütün aralığı okuyup silinen dosyada kümelerin ne kadarının
             // bitmap'te artık dolu göründüğünü sayıyoruz.
             f.Extents.Add(new Extent(Pos(start), n * ClusterSize));
-            // A live contiguous file keeps its default Intact state.
+            // A live contiguous file keeps its default Good state.
             if (!del) return;
             long lost = 0;
             // Out-of-range clusters and clusters marked used both count as lost. With 3 of 4 lost
@@ -165,7 +165,7 @@ public sealed class ExFatVolume : ClusterVolume
             // instead of 0%.
             for (long c = start; c < start + n; c++)
                 if (!Valid((uint)c) || !IsFree((uint)c)) lost++;
-            f.State = lost == 0 ? FileState.Intact : lost == n ? FileState.Overwritten : FileState.Partial;
+            f.State = lost == 0 ? FileState.Good : lost == n ? FileState.Overwritten : FileState.Partial;
             if (f.State == FileState.Partial)
                 f.Note = $"Dosyanın %{Math.Max(1, lost * 100 / n)} kadarı başka dosyalarca kullanılıyor.";
         }

@@ -6,13 +6,6 @@
  */
 namespace FileRecovery.Core;
 
-/// <summary>
-/// Order matters: Recoverable treats every state up to and including Partial as recoverable, so
-/// inserting a value moves that cutoff.
-/// </summary>
-public enum FileState { Intact, Resident, Guessed, PartlyOverwritten, Partial, Damaged, Overwritten }
-public enum FileKind { Photo, Video, Audio, Document, Archive, Other }
-
 public sealed class FoundFile
 {
     public string Name = "", Folder = "";
@@ -23,7 +16,7 @@ public sealed class FoundFile
     /// </summary>
     public string Ext => Name.LastIndexOf('.') is int i and >= 0 ? Name[(i + 1)..].ToLowerInvariant() : "";
     public DateTime? Modified;
-    public FileState State = FileState.Intact;
+    public FileState State = FileState.Good;
     public string Note = "";
     private FileKind? kind;
     public FileKind Kind => kind ??= KindOf(Ext);

@@ -304,22 +304,22 @@ public sealed class NtfsVolume : Volume
         }
         // Without a known size or at least one located extent there is nothing to read back.
         if (f.Size <= 0 || !f.Extents.Exists(e => e.Offset >= 0)) return null;
-        // Only a Recoverable state is lowered to Partial, so a state set earlier for encryption is
+        // Only a Good state is lowered to Partial, so a state set earlier for encryption is
         // kept.
-        if (gap || vcn * clusterSize < f.Size) { if (f.State == FileState.Recoverable) f.State = FileState.Partial; f.Note = "Dosyanın yer bilgisi eksik. " + f.Note; }
+        if (gap || vcn * clusterSize < f.Size) { if (f.State == FileState.Good) f.State = FileState.Partial; f.Note = "Dosyanın yer bilgisi eksik. " + f.Note; }
         if (r.Wof) { f.State = FileState.Unsupported; f.Note = "Windows CompactOS sıkıştırması desteklenmiyor."; }
         return f;
     }
 
     /// <summary>
     /// Counts the located clusters the bitmap marks as used: none leaves the state unchanged, all
-    /// gives Overwritten, and some gives Partly. The percentage is floored at 1, so 1 used cluster
+    /// gives Overwritten, and some gives Partial. The percentage is floored at 1, so 1 used cluster
     /// out of 300 shows as 1.
     /// </summary>
     private void Assess(FoundFile f)
     {
         // Resident data lives inside the record, so the bitmap says nothing about it.
-        if (f.Resident is not null || f.State is not (FileState.Recoverable or FileState.Partial)) return;
+        if (f.Resident is not null || f.State is not (FileState.Good or FileState.Partial)) return;
         long total = 0, used = 0;
         foreach (var e in f.Extents)
         {
@@ -328,7 +328,7 @@ public sealed class NtfsVolume : Volume
             for (long n = c + e.Length / clusterSize; c < n; c++) { total++; if (Used(c)) used++; }
         }
         if (used == 0) return;
-        f.State = used == total ? FileState.Overwritten : FileState.Partly;
+        f.State = used == total ? FileState.Overwritten : FileState.Partial;
         f.Note = $"Dosyanın %{Math.Max(1, used * 100 / total)} kadarı başka dosyalarca kullanılıyor. " + f.Note;
     }
 

@@ -70,7 +70,7 @@ public static class Scanner
                     // Only verified files with data outside the metadata are recorded, keyed by
                     // their first extent's offset, which Carve compares with each carved file's
                     // first extent.
-                    if (fnd.State == FileState.Ok && fnd.Resident is null)
+                    if (fnd.State == FileState.Good && fnd.Resident is null)
                         foundExtents.Add(fnd.Extents[0].Offset);
                     found(fnd);
                 }
@@ -90,11 +90,11 @@ public static class Scanner
     /// sıfırlayabilir) ve içeriğin dosya türüyle uyuşup uyuşmadığına bakar.</summary>
     private static void CheckContent(List<FoundFile> files, Action<ScanProgress> progress, CancellationToken ct)
     {
-        // Files whose data lives in metadata are skipped. So are files that are neither Ok nor
+        // Files whose data lives in metadata are skipped. So are files that are neither Good nor
         // Partial, and files with no extent at a non-negative offset. Sorting by the first such
         // offset keeps reads moving forward on the disk.
         var list = files
-            .Where(f => f.Resident is null && f.State is FileState.Ok or FileState.Partial && f.Extents.Exists(e => e.Offset >= 0))
+            .Where(f => f.Resident is null && f.State is FileState.Good or FileState.Partial && f.Extents.Exists(e => e.Offset >= 0))
             .OrderBy(f => f.Extents.Find(e => e.Offset >= 0).Offset).ToList();
 
         var buf = new byte[4096];
@@ -121,14 +121,14 @@ public static class Scanner
                     var hd = f.CompressionUnit > 0 ? f.Head(4096) : buf.AsSpan(0, (int)Math.Min(buf.Length, Math.Min(f.Size, f.ValidLength)));
                     match = Signatures.Matches(f.Ext, hd);
                 }
-                // A wrong type marks the file Suspect. An unknown type downgrades only Ok files to
+                // A wrong type marks the file Suspect. An unknown type downgrades only Good files to
                 // Unverified; Partial files stay Partial.
                 if (match == false)
                 {
                     f.State = FileState.Suspect;
                     f.Note = ("İçerik dosya türüyle uyuşmuyor; yeri büyük olasılıkla yeniden kullanılmış. " + f.Note).Trim();
                 }
-                else if (match is null && f.State == FileState.Ok)
+                else if (match is null && f.State == FileState.Good)
                 {
                     f.State = FileState.Unverified;
                     f.Note = ("Yerinde veri var, ancak bu türün doğruluğu denetlenemiyor; açıp kontrol edin. " + f.Note).Trim();
