@@ -96,9 +96,11 @@ public sealed class FatVolume : ClusterVolume
             bool del = e[0] == 0xE5 || deletedDir;
             bool dir0 = (e[11] & 0x10) != 0;
             if (!del && !dir0) continue;
-            // The long name belongs to this entry only if its checksum matches the 8.3 name.
+            // The long name belongs to this entry only if its checksum matches the 8.3 name; a
+            // deleted entry lost its first byte to 0xE5, so the long name's first letter stands in.
             int sum = 0;
-            for (int i = 0; i < 11; i++) sum = ((sum & 1) << 7) + (sum >> 1) + e[i] & 0xFF;
+            for (int i = 0; i < 11; i++)
+                sum = ((sum & 1) << 7) + (sum >> 1) + (i == 0 && e[0] == 0xE5 && longName.Length > 0 ? char.ToUpperInvariant(longName[0]) : e[i]) & 0xFF;
             string name = longName.Length > 0 && o >= 32 && dir[o - 32 + 13] == sum ? longName : ShortName(e);
             uint start = BinaryPrimitives.ReadUInt16LittleEndian(e[26..])
                          | (bits == 32 ? (uint)BinaryPrimitives.ReadUInt16LittleEndian(e[20..]) << 16 : 0);

@@ -43,7 +43,7 @@ catch (OperationCanceledException)
     Console.Error.WriteLine("İşlem iptal edildi.");
     return 1;
 }
-catch (Exception ex) when (ex is Win32Exception or IOException or UnauthorizedAccessException)
+catch (Exception ex) when (ex is Win32Exception or IOException or InvalidDataException or UnauthorizedAccessException)
 {
     Console.Error.WriteLine();
     Console.Error.WriteLine(ex.Message);
