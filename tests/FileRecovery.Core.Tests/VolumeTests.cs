@@ -49,12 +49,12 @@ public class VolumeTests
         return at + 72;
     }
 
-    static int Names(byte[] r, int at, string name, long parent, int parentSeq = 1)
+    static int Names(byte[] r, int at, string name, long parent)
     {
         var si = new byte[48];
         U64(si, 8, new DateTime(2024, 3, 15, 10, 20, 30, DateTimeKind.Utc).ToFileTimeUtc());
         var fn = new byte[66 + name.Length * 2];
-        U64(fn, 0, parent | (long)parentSeq << 48); fn[64] = (byte)name.Length; fn[65] = 1;
+        U64(fn, 0, parent | 1L << 48); fn[64] = (byte)name.Length; fn[65] = 1;
         Encoding.Unicode.GetBytes(name).CopyTo(fn, 66);
         return Attr(r, Attr(r, at, 16, si), 48, fn);
     }
@@ -63,11 +63,11 @@ public class VolumeTests
     public void Ntfs_ListsDeletedFilesWithFoldersResidentDataBinNamesAndBitmapState()
     {
         var img = Ntfs();
-        Record(img, 16, 3, (r, a) => Names(r, a, "Belgeler", 5, 5));
+        Record(img, 16, 3, (r, a) => Names(r, a, "Belgeler", 5));
         Record(img, 17, 0, (r, a) => Run(r, Names(r, a, "rapor.txt", 16), 100, 2, Text.Length));
-        Record(img, 18, 0, (r, a) => Attr(r, Names(r, a, "not.txt", 5, 5), 128, "merhaba"u8.ToArray()));
-        Record(img, 19, 0, (r, a) => Run(r, Names(r, a, "eski.txt", 5, 5), 110, 1, 100));
-        Record(img, 20, 3, (r, a) => Names(r, a, "$Recycle.Bin", 5, 5));
+        Record(img, 18, 0, (r, a) => Attr(r, Names(r, a, "not.txt", 5), 128, "merhaba"u8.ToArray()));
+        Record(img, 19, 0, (r, a) => Run(r, Names(r, a, "eski.txt", 5), 110, 1, 100));
+        Record(img, 20, 3, (r, a) => Names(r, a, "$Recycle.Bin", 5));
         Record(img, 21, 3, (r, a) => Names(r, a, "S-1-5-21", 20));
         var info = new byte[28 + 34];
         U64(info, 0, 2);
