@@ -285,10 +285,10 @@ public static class Signatures
         var ext = c.Ascii(p + 8, 4) switch { "WEBP" => "webp", "AVI " => "avi", "WAVE" => "wav", _ => null };
         if (ext == null) return null;
         // The 32-bit size excludes the 8-byte chunk header, so 8 is added back.
-        var sz = c.LE32(p + 4) + 8;
+        var sz = c.LE32(p + 4) + 8L;
         // AVI'de başlık satırı ilk bölümün boyunu veriyor; tam dosya boyutu RIFF…AVIX zinciridir.
         while (ext == "avi" && c.Is(p + sz, "RIFF"u8) && c.Is(p + sz + 8, "AVIX"u8))
-            sz += c.LE32(p + sz + 4) + 8;
+            sz += c.LE32(p + sz + 4) + 8L;
         // The RIFF size is reported as complete without checking what lies at its end.
         return new(ext, sz, true);
     }

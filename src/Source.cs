@@ -99,7 +99,7 @@ public sealed class RawSource : IByteSource, IDisposable
                 for (int p = 0; p < span.Length; p += Align)
                 {
                     var s2 = span.Slice(p, Math.Min(Align, span.Length - p));
-                    if (!TryRead(pos + done + p, s2)) { s2.Clear(); BadBlocks++; }
+                    if (!TryRead(pos + done + p, s2)) { s2.Clear(); lock (gate) BadBlocks++; }
                 }
             // Advances by the whole chunk whether or not parts were zeroed, so every byte ends up
             // filled or cleared.

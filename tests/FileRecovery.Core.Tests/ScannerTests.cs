@@ -56,6 +56,26 @@ public class ScannerTests
     }
 
     [Fact]
+    public void DeepScan_AddsChainedAviChunksPastFourGiB()
+    {
+        var path = Save([]);
+        using (var f = File.OpenWrite(path))
+        {
+            f.SetLength(0x1_0000_0008);
+            f.Write([.. "RIFF"u8, 0xF8, 0xFF, 0xFF, 0x7F, .. "AVI "u8]);
+            f.Position = 0x8000_0000;
+            f.Write([.. "RIFF"u8, 0, 0, 0, 0x80, .. "AVIX"u8]);
+        }
+        using (var src = new RawSource(path))
+        {
+            var avi = Assert.Single(Scan(src, deep: true).Files);
+
+            Assert.Equal((0x1_0000_0008L, FileState.Unverified), (avi.Size, avi.State));
+        }
+        File.Delete(path);
+    }
+
+    [Fact]
     public void ContentCheck_MarksWrongTypeUnknownTypeZeroedAndWipedHead()
     {
         var img = Fat12();
