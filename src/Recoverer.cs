@@ -19,7 +19,7 @@ public static class Recoverer
         var errors = new List<string>();
         // The floor of 1 avoids dividing by zero when the list is empty or every size is 0.
         long total = Math.Max(1, files.Sum(f => f.Size)), done = 0;
-        string target0 = Path.GetFullPath(target);
+        string root = Path.GetFullPath(target);
 
         for (int i = 0; i < files.Count; i++)
         {
@@ -28,7 +28,7 @@ public static class Recoverer
             string? path = null;
             try
             {
-                var dir = target0;
+                var dir = root;
                 if (keepFolders)
                     foreach (var part in f.Folder.Split('\\', StringSplitOptions.RemoveEmptyEntries))
                         dir = Path.Combine(dir, Safe(part));
@@ -40,12 +40,12 @@ public static class Recoverer
                 long written = 0;
                 using (var fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20))
                 {
-                    foreach (var mblock in f.Chunks(1 << 20))
+                    foreach (var chunk in f.Chunks(1 << 20))
                     {
                         ct.ThrowIfCancellationRequested();
-                        touched |= mblock.Span.ContainsAnyExcept((byte)0);
-                        fs.Write(mblock.Span);
-                        written += mblock.Length;
+                        touched |= chunk.Span.ContainsAnyExcept((byte)0);
+                        fs.Write(chunk.Span);
+                        written += chunk.Length;
                         progress.Invoke(new ScanProgress($"{i + 1:N0} / {files.Count:N0}: {f.Name}", (double)(done + written) / total));
                     }
                 }
@@ -70,11 +70,11 @@ public static class Recoverer
             {
                 errors.Add(f.Name + ": " + ex.Message);
                 if (path is not null) try { File.Delete(path); } catch (IOException) { }
-                const int ok1 = 39;  // ERROR_HANDLE_DISK_FULL
-                const int ok2 = 112; // ERROR_DISK_FULL
+                const int ERROR_HANDLE_DISK_FULL = 39;
+                const int ERROR_DISK_FULL = 112;
                 // The low 16 bits of HResult carry the Win32 error code; on a full disk the loop
                 // stops, because later files would fail the same way.
-                if ((ex.HResult & 0xFFFF) is ok1 or ok2) { errors.Add("Hedef disk doldu; kurtarma durduruldu."); break; }
+                if ((ex.HResult & 0xFFFF) is ERROR_HANDLE_DISK_FULL or ERROR_DISK_FULL) { errors.Add("Hedef disk doldu; kurtarma durduruldu."); break; }
             }
             // Progress advances by the declared size, not by the bytes written, so it stays in
             // step with total.
@@ -94,9 +94,9 @@ public static class Recoverer
         if (n.Length > 150) { var e = Path.GetExtension(n); n = n[..(150 - Math.Min(e.Length, 20))] + (e.Length <= 20 ? e : ""); }
         // The part before the first dot is compared with device names, so "con.txt" becomes
         // "_con.txt" and an empty name becomes "_".
-        var sistem = n.Split('.', 2)[0].ToUpperInvariant();
-        return n.Length == 0 || sistem is "CON" or "PRN" or "AUX" or "NUL"
-            || (sistem.Length == 4 && sistem[..3] is "COM" or "LPT" && char.IsDigit(sistem[^1]))
+        var stem = n.Split('.', 2)[0].ToUpperInvariant();
+        return n.Length == 0 || stem is "CON" or "PRN" or "AUX" or "NUL"
+            || (stem.Length == 4 && stem[..3] is "COM" or "LPT" && char.IsDigit(stem[^1]))
             ? "_" + n : n;
     }
 
