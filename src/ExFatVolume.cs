@@ -126,15 +126,15 @@ public sealed class ExFatVolume : ClusterVolume
             long size = BinaryPrimitives.ReadInt64LittleEndian(st.Slice(24));     // real
             // Together with the loop's own += 32, this steps over the whole entry set.
             o += 32 * sec;                               // ikincil girdileri atla
-            bool dir0 = (attr & 0x10) != 0;
+            bool isDir = (attr & 0x10) != 0;
             // Live files are skipped; live folders are kept only so that deleted files inside them
             // can be reached.
-            if (!del && !dir0) continue;
+            if (!del && !isDir) continue;
             if (!Valid(start) || size <= 0 || size > (long)ClusterCount * ClusterSize) continue;
             var f = new FoundFile { Source = Src, Name = name, Folder = path, Size = size,
                 ValidLength = vlen, Modified = DosTime(ts >> 16, ts & 0xFFFF) };
             Locate(f, start, contig, del);
-            if (dir0)
+            if (isDir)
             {
                 // Recursion is skipped for folders over 256 MB, for deleted folders whose clusters
                 // are all reused, and for clusters already in seen. The folder's bytes are read

@@ -60,12 +60,12 @@ public sealed class NtfsVolume : Volume
 
             // Genişleyen MFT'nin ek parçaları (ATTRIBUTE_LIST) ardışık değildir;
             // açılmadan okunursa diskin kendi belkemiği eksik kalır.
-            foreach (var (vcn, lcn) in (mftRec.ListedData ?? []).Where(x => x.Lcn != 0).OrderBy(x => x.Vcn))
+            foreach (var (_, recNo) in (mftRec.ListedData ?? []).Where(x => x.RecNo != 0).OrderBy(x => x.Vcn))
             {
-                // The listed value is read as a record number through the view built so far. The
-                // view is rebuilt after each addition so that later extension records lying in
-                // newly added runs become reachable.
-                var ext = nv.ReadRec(lcn)?.Pieces;
+                // Each listed record is read through the view built so far. The view is rebuilt
+                // after each addition so that later extension records lying in newly added runs
+                // become reachable.
+                var ext = nv.ReadRec(recNo)?.Pieces;
                 if (ext is null) continue;
                 runs.AddRange(ext.SelectMany(p => p.Runs));
                 nv.mft = new ExtentView(s, runs);
@@ -140,7 +140,7 @@ public sealed class NtfsVolume : Volume
         public DateTime? Modified;
         public byte[]? Resident;
         public List<Piece>? Pieces;
-        public List<(long Vcn, long Lcn)>? ListedData;
+        public List<(long Vcn, long RecNo)>? ListedData;
     }
 
     /// <summary>
@@ -463,7 +463,7 @@ public sealed class NtfsVolume : Volume
             ct.ThrowIfCancellationRequested();
             var p = Resolve(parent, -1, 0);
             // Depth 2 or more means inside a folder under the bin or deeper.
-            if (!(p.InBin && p.BinDepth >= 2)) continue;   // yalnız türbe ağacı taranır
+            if (!(p.InBin && p.BinDepth >= 2)) continue;   // yalnız geri dönüşüm kutusu ağacı taranır
             var r = ReadRec(no);
             // desktop.ini kutunun kendi ayar dosyasıdır; geri alınacak bir şey değildir.
             if (r is not null && r.InUse && r.Name is not null &&
