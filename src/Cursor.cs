@@ -37,7 +37,7 @@ public sealed class Cursor
     /// </summary>
     public uint LE16(long p) => At(p) | (uint)At(p + 1) << 8;
     public uint BE16(long p) => (uint)At(p) << 8 | At(p + 1);
-    public uint LE32(long p) => LE16(p) | (uint)LE16(p + 2) << 16;
+    public uint LE32(long p) => LE16(p) | LE16(p + 2) << 16;
     public uint BE32(long p) => BE16(p) << 16 | BE16(p + 2);
     public ulong LE64(long p) => LE32(p) | (ulong)LE32(p + 4) << 32;
     public ulong BE64(long p) => (ulong)BE32(p) << 32 | BE32(p + 4);

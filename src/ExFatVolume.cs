@@ -61,7 +61,7 @@ public sealed class ExFatVolume : ClusterVolume
                 long len = BinaryPrimitives.ReadInt64LittleEndian(root.AsSpan(o + 24));
                 // The bitmap holds one bit per cluster, so a length above ClusterCount / 8 + 1
                 // bytes is rejected and the bitmap stays empty.
-                if (!v.Valid(start) || len <= 0 || len > (long)(v.ClusterCount / 8 + 1)) break;
+                if (!v.Valid(start) || len <= 0 || len > v.ClusterCount / 8 + 1) break;
                 v.bitmap = s.Bytes(v.Pos(start), (int)len);
                 break;
             }

@@ -56,7 +56,7 @@ public sealed class FoundFile
         // loop ends.
         foreach (var c in Chunks(Math.Clamp(max, 4096, 1 << 20)))
         {
-            ms.Write(c.Span[..(int)Math.Min(c.Length, (long)max - ms.Length)]);
+            ms.Write(c.Span[..(int)Math.Min(c.Length, max - ms.Length)]);
             if (ms.Length >= max) break;
         }
         return ms.ToArray();

@@ -21,7 +21,7 @@ internal static class Lznt1
             // The stored length is the low 12 bits plus one, clipped to the input; mark is where
             // this chunk's output starts.
             int chunkEnd = Math.Min(i + (head & 0xFFF) + 1, src.Length), mark = o;
-            if ((head & 0x8000) == 0) { src.Slice(i, chunkEnd - i).Slice(0, Math.Min(chunkEnd - i, dst.Length - o)).CopyTo(dst[o..]); }
+            if ((head & 0x8000) == 0) src.Slice(i, Math.Min(chunkEnd - i, dst.Length - o)).CopyTo(dst[o..]);
             else
                 while (i < chunkEnd)
                 {

@@ -47,7 +47,7 @@ public static class Scanner
         // cleared so their files are not nested under "Bölüm 1". Gap slices keep their label
         // because their Vol is null.
         if (vols.Count(p => p.Label.StartsWith("Bölüm ") && p.Vol is not null) == 1)
-            vols = vols.Select<(string Label, IByteSource Src, Volume? Vol), (string Label, IByteSource Src, Volume? Vol)>(p => p.Vol is null ? p : ("", p.Src, p.Vol)).ToList();
+            vols = vols.Select(p => p.Vol is null ? p : ("", p.Src, p.Vol)).ToList();
         string fsNames = string.Join(", ", vols.Where(p => p.Vol is not null).Select(p => p.Vol!.FsName).Distinct());
         if (!deep && fsNames.Length == 0)
             throw new InvalidDataException("Bu sürücüde okunabilir bir NTFS, FAT ya da exFAT dosya sistemi bulunamadı. Derin taramayı deneyin.");
@@ -63,16 +63,16 @@ public static class Scanner
                 // is reported.
                 vol.Scan(fileList.Add, progress, ct);
                 CheckContent(fileList, progress, ct);
-                foreach (var fnd in fileList)
+                foreach (var file in fileList)
                 {
                     if (label != "")
-                        fnd.Folder = fnd.Folder.Length > 0 ? label + "\\" + fnd.Folder : label;
+                        file.Folder = file.Folder.Length > 0 ? label + "\\" + file.Folder : label;
                     // Only verified files with data outside the metadata are recorded, keyed by
                     // their first extent's offset, which Carve compares with each carved file's
                     // first extent.
-                    if (fnd.State == FileState.Good && fnd.Resident is null)
-                        foundExtents.Add(fnd.Extents[0].Offset);
-                    found(fnd);
+                    if (file.State == FileState.Good && file.Resident is null)
+                        foundExtents.Add(file.Extents[0].Offset);
+                    found(file);
                 }
             }
 
@@ -193,7 +193,7 @@ public static class Scanner
                 var hit = Signatures.Measure(cur, at + off);
                 if (hit is null) continue;
 
-                var (ext, sz, complete) = (hit.Value.Ext, hit.Value.Size, hit.Value.Complete);
+                var (ext, sz, complete) = hit.Value;
                 var exts = view.Map(at + off, sz);
                 // A complete hit skips to its end rounded up to 512. For at=0, off=1024, sz=1000,
                 // skipTo is 2048 and off becomes 1536, so the next test is at 2048. The Min ends

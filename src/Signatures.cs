@@ -524,11 +524,11 @@ public static class Signatures
 
     private static Hit? OleSize(Cursor c, long p)
     {
-        uint S = c.LE16(p + 30); uint nFat = c.LE32(p + 44);
+        uint shift = c.LE16(p + 30); uint nFat = c.LE32(p + 44);
         // Sector shifts of 9 or 12 give 512- or 4096-byte sectors. Zero or more than 2^20 table
         // sectors is rejected.
-        if (S is not (9 or 12) || nFat > 1 << 20 || nFat == 0) return null;
-        long ss = 1L << (int)S, per = ss >> 2, max = 0, fat = c.LE32(p + 68);
+        if (shift is not (9 or 12) || nFat > 1 << 20 || nFat == 0) return null;
+        long ss = 1L << (int)shift, per = ss >> 2, max = 0, fat = c.LE32(p + 68);
         // The header lists up to 109 table sector numbers. Further ones come from chained sectors
         // starting at the number read at offset 68.
         long at = p + 0x4C; long left = 109;

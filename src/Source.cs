@@ -116,7 +116,7 @@ public sealed class RawSource : IByteSource, IDisposable
         fixed (byte* p = &buf.GetPinnableReference())
         {
             // Splits the 64-bit offset into low and high 32-bit halves.
-            var ov = new System.Threading.NativeOverlapped { OffsetLow = (int)pos, OffsetHigh = (int)(pos >> 32) };
+            var ov = new NativeOverlapped { OffsetLow = (int)pos, OffsetHigh = (int)(pos >> 32) };
             lock (gate) return Native.ReadFile(h, p, buf.Length, out var r, &ov) && r == buf.Length;
         }
     }
