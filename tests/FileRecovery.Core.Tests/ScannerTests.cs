@@ -66,13 +66,14 @@ public class ScannerTests
             f.Position = 0x8000_0000;
             f.Write([.. "RIFF"u8, 0, 0, 0, 0x80, .. "AVIX"u8]);
         }
-        using (var src = new RawSource(path))
+        try
         {
+            using var src = new RawSource(path);
             var avi = Assert.Single(Scan(src, deep: true).Files);
 
             Assert.Equal((0x1_0000_0008L, FileState.Unverified), (avi.Size, avi.State));
         }
-        File.Delete(path);
+        finally { File.Delete(path); }
     }
 
     [Fact]
